@@ -178,6 +178,9 @@ namespace EllaRen
         /// </summary>
         private void AppPy_Exited(object sender, EventArgs e)
         {
+            // Exited can come before the last stderr lines. With no timeout, WaitForExit also
+            // waits for the redirected streams to end.
+            appPy.WaitForExit();
             StringBuilder strBld = new StringBuilder();
             strBld.AppendLine("VTIPXIe.exe exit unexpected");
             strBld.Append(procerrors.ToString());
