@@ -33,8 +33,7 @@ namespace EllaRen
         private const int SERVICE_CONFIG_FAILURE_ACTIONS = 2;   // service configuration
         private const int SERVICE_NO_CHANGE = -1;   // do not change the current value
         /// <summary>
-        /// This is the only error code that turns a failed ChangeServiceFailureActions call into an
-        /// exception.
+        /// This error code gives a failed ChangeServiceFailureActions call its own message.
         /// </summary>
         private const int ERROR_ACCESS_DENIED = 5;  // OS returns when user lcks permissions
 
@@ -74,7 +73,7 @@ namespace EllaRen
             /// first member defines the action for the first failure, the second member
             /// defines the action for the second failure, and so on.
             /// </summary>
-            public int lpsaActions;
+            public IntPtr lpsaActions;
         }
 
         [DllImport("advapi32.dll")]
@@ -90,7 +89,7 @@ namespace EllaRen
         /// With the default ANSI character set, "A" is appended to this entry point, so lpRebootMsg
         /// and lpCommand are marshalled as ANSI strings.
         /// </summary>
-        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2")]
+        [DllImport("advapi32.dll", EntryPoint = "ChangeServiceConfig2", SetLastError = true)]
         public static extern bool ChangeServiceFailureActions(IntPtr hService, int dwInfoLevel, [MarshalAs(UnmanagedType.Struct)] ref SERVICE_FAILURE_ACTIONS lpInfo);
 
         [DllImport("advapi32.dll")]
@@ -140,7 +139,7 @@ namespace EllaRen
                 // open the service control manager
                 ptrSCManager = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
                 // A zero handle means the call failed. The return still runs the finally block.
-                if (ptrSCManager.ToInt32() <= 0)
+                if (ptrSCManager == IntPtr.Zero)
                 {
                     // write to the event log if the database failed to open
                     EventLog.WriteEntry(serviceInstaller1.ServiceName, "Failed to Open Service Control Manager", EventLogEntryType.Error);
@@ -151,7 +150,7 @@ namespace EllaRen
                 ptrSDBLock = LockServiceDatabase(ptrSCManager);
                 // The lock is an SC_LOCK value, not a handle. It is zero if the call fails, for
                 // example when another process holds the lock.
-                if (ptrSDBLock.ToInt32() <= 0)
+                if (ptrSDBLock == IntPtr.Zero)
                 {
                     // write to the event log if the database failed to lock
                     EventLog.WriteEntry(serviceInstaller1.ServiceName, "Failed to Lock Service Database for Write", EventLogEntryType.Error);
@@ -161,7 +160,7 @@ namespace EllaRen
                 // open Service
                 ptrSCService = OpenService(ptrSCManager, serviceInstaller1.ServiceName, SERVICE_ALL_ACCESS);
                 // write to the event log if the service fails to open
-                if (ptrSCService.ToInt32() <= 0)
+                if (ptrSCService == IntPtr.Zero)
                 {
                     // Returning here leaves the failure actions unchanged. The finally block still
                     // unlocks and closes the manager.
@@ -204,18 +203,18 @@ namespace EllaRen
                 sfActions.lpRebootMsg = "";
                 // Native code reads the action array through this address, so the block must stay
                 // allocated until ChangeServiceFailureActions returns.
-                sfActions.lpsaActions = ptrSAOpActions.ToInt32();
+                sfActions.lpsaActions = ptrSAOpActions;
 
                 // change the failure actions
                 bool ret = ChangeServiceFailureActions(ptrSCService, SERVICE_CONFIG_FAILURE_ACTIONS, ref sfActions);
-                // A failure with any error code other than access denied does not throw and
-                // carries on to the free and the success entry.
+                // A failure throws, so the catch logs it and the finally block frees the actions.
                 if (ret == false)
                 {
-                    if (GetLastError() == ERROR_ACCESS_DENIED)
+                    if (Marshal.GetLastWin32Error() == ERROR_ACCESS_DENIED)
                     {
                         throw new Exception("Access Denied while setting Failure Actions");
                     }
+                    throw new Win32Exception();
                 }
 
                 // dealloc the ptr so that finally block does not double free
