@@ -57,6 +57,9 @@ namespace EllaRen
         // log any other output to the RALSANO event log under the EllaRen source
         StringBuilder procerrors = new StringBuilder();
 
+        // true from the server's start until stopServer has stopped it, so a server that failed to start is left alone
+        private bool serverStarted = false;
+
         private void initPxieWatcher()
         {
             // The watcher covers only this one file name in pxisysPath.
@@ -85,7 +88,7 @@ namespace EllaRen
                 "--cabled"
             };
 
-            // Port 80 applies only when PXIeServerSettings.ini is missing.
+            // Port 80 applies when PXIeServerSettings.ini is missing or sets no port.
             int port = 80;  // default (if no settings yet) port number to connect to
 
             // configure the debug output for stdout and stderr from VTIPXIe.exe if a PXIeServerSettings.ini file exists
@@ -98,7 +101,10 @@ namespace EllaRen
                 IniParser.Model.IniData parsedFile = new IniParser.FileIniDataParser().ReadFile(ini_path);
 
                 // parse and configure port number
-                port = Int32.Parse(parsedFile["Configuration"]["port"]);
+                if (parsedFile.Sections.ContainsSection("Configuration") && parsedFile["Configuration"].ContainsKey("port"))
+                {
+                    port = Int32.Parse(parsedFile["Configuration"]["port"]);
+                }
 
                 // check is debug option is defined in the RALSANO App Data ini file
                 if (parsedFile.Sections.ContainsSection("Debug"))
@@ -220,6 +226,7 @@ namespace EllaRen
             {
                 // when standby or some sleeping state is preparing to occur, stop and turn off the VTIPXIe.exe
                 case PowerBroadcastStatus.QuerySuspend:
+                case PowerBroadcastStatus.Suspend:
                     stopServer();
 
                     // log the event
@@ -258,6 +265,7 @@ namespace EllaRen
                 // Start VTIPXIe.exe
                 procerrors.Clear();
                 appPy.Start();
+                serverStarted = true;
 
                 // Asynchronous reads must begin after Start and are valid only for redirected
                 // streams.
@@ -288,6 +296,8 @@ namespace EllaRen
 
         private void stopServer()
         {
+            if (!serverStarted) return;
+
             try
             {
                 // stop over stdout if debug output was configured to ensure Process.Kill() has all file streams freed for service restart
@@ -307,13 +317,15 @@ namespace EllaRen
                 }
                 else
                 {
-                    // Kill does not wait for the process to exit.
+                    // Kill does not wait for the process to exit, so WaitForExit keeps a restart from finding the port still held.
                     appPy.Kill();
+                    appPy.WaitForExit();
                 }
 
                 // Clearing procerrors drops the collected stderr, so a later exit report lists
                 // only output from the next run.
                 procerrors.Clear();
+                serverStarted = false;
             }
             // if any errors occur, log them and stop the service.
             catch (System.ComponentModel.Win32Exception ex)

@@ -170,7 +170,7 @@ namespace EllaRen.Tests
             service.Start();
             WaitFor(Listening);
 
-            Assert.True(service.Power(PowerBroadcastStatus.QuerySuspend));
+            Assert.True(service.Power(PowerBroadcastStatus.Suspend));
             WaitFor(() => !Listening());
             Assert.True(service.Power(PowerBroadcastStatus.ResumeSuspend));
             WaitFor(Listening);
