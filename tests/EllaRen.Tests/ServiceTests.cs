@@ -81,14 +81,8 @@ namespace EllaRen.Tests
 
         public void Dispose()
         {
-            // OnStop detaches the exit handler before it kills a server that still runs
-            try
-            {
-                if (!service.Server.HasExited) service.StopService();
-            }
-            catch (InvalidOperationException)
-            {
-            }
+            // OnStop kills a server that still runs and leaves one that never started or already stopped alone
+            service.StopService();
         }
 
         private void WriteSettings(string port)
