@@ -350,7 +350,7 @@ namespace EllaRen
         }
 
         // restart services if PXIeSys.ini attributes change
-        private void pxisysWatcher_Changed(object sender, ElapsedEventArgs e)
+        private void restartServiceTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // The timer auto-resets, so it is stopped first to keep it from firing every 2 s.
             restartServiceTimer.Stop();
@@ -396,8 +396,8 @@ namespace EllaRen
         {
             InitializeComponent();
 
-            // The timer, not the FileSystemWatcher, invokes pxisysWatcher_Changed.
-            restartServiceTimer.Elapsed += pxisysWatcher_Changed;
+            // the delay timer, started by the pxiesys.ini watcher, runs the restart
+            restartServiceTimer.Elapsed += restartServiceTimer_Elapsed;
         }
 
         /// <summary>
