@@ -68,7 +68,7 @@ namespace EllaRen
             // Stopping the timer ensures no restart is pending when the watcher is created.
             restartServiceTimer.Stop();
             // when our service notices changes to PXIeSys.ini, restart the delay timer
-            pxisysWatcher.Changed += delegate (object obj, FileSystemEventArgs sen)
+            pxisysWatcher.Changed += delegate (object sender, FileSystemEventArgs e)
             {
                 // Stop followed by Start resets the 2 s interval rather than letting an earlier
                 // countdown fire.
