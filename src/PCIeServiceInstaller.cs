@@ -190,7 +190,7 @@ namespace EllaRen
 
                 // allocate memory (size of struct * NUM_FAILURE.. copied as ints (s different
                 // memory types)
-                ptrSAOpActions = Marshal.AllocHGlobal(NUM_FAILURE_ACTIONS_STRUCTS * (sizeof(int) * 2));
+                ptrSAOpActions = Marshal.AllocHGlobal(NUM_FAILURE_ACTIONS_STRUCTS * (sizeof(int) * ACTION_DATA_LEN));
                 // The count is in ints (6), not bytes.
                 Marshal.Copy(actionsArray, 0, ptrSAOpActions, NUM_FAILURE_ACTIONS_STRUCTS * ACTION_DATA_LEN);
 
@@ -205,10 +205,9 @@ namespace EllaRen
                 // allocated until ChangeServiceFailureActions returns.
                 sfActions.lpsaActions = ptrSAOpActions;
 
-                // change the failure actions
-                bool ret = ChangeServiceFailureActions(ptrSCService, SERVICE_CONFIG_FAILURE_ACTIONS, ref sfActions);
-                // A failure throws, so the catch logs it and the finally block frees the actions.
-                if (ret == false)
+                // change the failure actions. A failure throws, so the catch logs it and the
+                // finally block frees the actions.
+                if (!ChangeServiceFailureActions(ptrSCService, SERVICE_CONFIG_FAILURE_ACTIONS, ref sfActions))
                 {
                     if (Marshal.GetLastWin32Error() == ERROR_ACCESS_DENIED)
                     {
